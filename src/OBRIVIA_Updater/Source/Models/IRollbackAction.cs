@@ -1,0 +1,7 @@
+namespace OBRIVIA.Updater.Models
+{
+    public interface IRollbackAction
+    {
+        void SetNewVersion(string newVersion);
+    }
+}

@@ -1,0 +1,9 @@
+namespace OBRIVIA.Updater.Models
+{
+    public enum UpdaterRequestContext
+    {
+        NONE = -1,
+        FRONT = 0,
+        BACK = 1,
+    }
+}
