@@ -124,7 +124,7 @@ namespace OBRIVIA.Updater.Actions
                     Settings.Cnf.CallingApp.Context,
                     Settings.Cnf.Action,
                     Settings.Cnf.Operation,
-                    UpdateSettings.Cnf.NewVersion,
+                    SwitchSettings.Cnf.Version,
                     Settings.Cnf.StartedAt
                 ));
                 TrackingUtils.Log($"Version switch completed successfully for '{Settings.Cnf.CallingApp.Context}'.", LogLevel.Information, null, nameof(CommitOperation));

@@ -5,10 +5,9 @@ using NuGet.Packaging.Core;
 using NuGet.Protocol.Core.Types;
 using ISettings = NuGet.Configuration.ISettings;
 using PackageSource = NuGet.Configuration.PackageSource;
-using OBRIVIA.Updater.Logger;
 using OBRIVIA.Updater.Models;
 using OBRIVIA.Updater.Utils;
-using OBRIVIA.Updater.Aspect;
+using OBRIVIA.Updater.Tracking;
 using OBRIVIA.Updater.Nuget;
 using Microsoft.Extensions.Logging;
 using OBRIVIA.Updater.Configuration;
@@ -23,7 +22,7 @@ namespace OBRIVIA.Updater.Package
         /// <summary>
         /// Saves all NuGet resources needed for the updating process
         /// </summary>
-        [ClearOnStart]
+        [Trace(UpdaterStep.ObtainResources)]
         public static async Task ObtainUpdateResources()
         {
             UpdateSettings.Cnf.Rollback.Packages.Clear();

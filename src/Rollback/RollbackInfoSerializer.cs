@@ -1,7 +1,6 @@
 using OBRIVIA.Updater.Configuration;
 using OBRIVIA.Updater.Models;
 using OBRIVIA.Updater.Utils;
-using OBRIVIA.Updater.Utils.Interop;
 using Newtonsoft.Json;
 
 namespace OBRIVIA.Updater.Rollback

@@ -1,9 +1,6 @@
 using OBRIVIA.Updater.Configuration;
-using OBRIVIA.Updater.Contracts;
-using OBRIVIA.Updater.Factories;
 using OBRIVIA.Updater.Models;
 using OBRIVIA.Updater.Utils;
-using OBRIVIA.Updater.Utils.Interop;
 using Microsoft.Data.SqlClient;
 using Newtonsoft.Json;
 using System.IO.Compression;

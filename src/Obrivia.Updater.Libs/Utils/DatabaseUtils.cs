@@ -12,6 +12,7 @@ using System.IO;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
+using Settings = OBRIVIA.Updater.Configuration.Settings;
 
 namespace OBRIVIA.Updater.Utils
 {

@@ -339,7 +339,7 @@ namespace OBRIVIA.Updater.Tracking
 
         public void UpdateTrace(UpdaterStep step, StepState status)
         {
-            if (step == UpdaterStep.Undefined)
+            if (step == UpdaterStep.None)
             {
                 return;
             }

@@ -49,7 +49,7 @@ namespace OBRIVIA.Updater.Utils
         /// <param name="message">The message to log.</param>
         /// <param name="level">The log level.</param>
         /// <param name="callerMethod">Automatically injected caller method name.</param>
-        public static void Log(string message, LogLevel level, TrackingService? tracker = null, [CallerMemberName] string callerMethod = "")
+        public static void Log(string message, LogLevel level = LogLevel.Information, TrackingService? tracker = null, [CallerMemberName] string callerMethod = "")
         {
             tracker ??= Settings.Cnf.Tracker;
 

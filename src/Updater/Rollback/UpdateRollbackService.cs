@@ -1,4 +1,4 @@
-using OBRIVIA.Updater.Aspects.Handlers;
+using OBRIVIA.Updater.Tracking;
 using OBRIVIA.Updater.Configuration;
 using OBRIVIA.Updater.Models;
 using OBRIVIA.Updater.Utils;
@@ -11,7 +11,7 @@ public class UpdateRollbackService : RollbackService
 {
     public UpdateRollbackService(UpdaterRequestContext context, string currentVersion, string newVersion) : base(context, currentVersion, newVersion) { }
 
-    [TrackingAspect]
+    [Trace(UpdaterStep.RollbackApplication)]
     public override async Task RollbackApplication(ApplicationRollbackInfo application)
     {
         try
@@ -44,7 +44,7 @@ public class UpdateRollbackService : RollbackService
         }
     }
 
-    [TrackingAspect]
+    [Trace(UpdaterStep.RollbackDatabases)]
     public override async Task RollbackDatabases(Dictionary<string, DatabaseRollbackInfo> databases)
     {
         try
