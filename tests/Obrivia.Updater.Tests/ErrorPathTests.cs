@@ -43,4 +43,16 @@ public class ErrorPathTests
         Assert.Single(env.IisPools());
         Assert.Empty(env.Notifications(0));
     }
+
+    [Fact]
+    public void DeleteOfAVersionThatIsNotStaged_ChangesNothingAndCompletes()
+    {
+        using var env = new UpdaterEnvironment();
+
+        string output = env.Run("DeleteVersion", "Start", env.DeleteRequest("0.9.0"));
+
+        Assert.Contains($"Version directory '{env.Version("0.9.0")}' not found. No Action needed.", output);
+        Assert.Single(env.IisApplications());
+        Assert.StartsWith("POST /status/completed ", Assert.Single(env.Notifications(1)));
+    }
 }
