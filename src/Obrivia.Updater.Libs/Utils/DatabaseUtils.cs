@@ -3,7 +3,6 @@ using OBRIVIA.Updater.Database;
 using OBRIVIA.Updater.Models;
 using Microsoft.Data.SqlClient;
 using Microsoft.SqlServer.Dac;
-using Microsoft.SqlServer.Dac.Extensions;
 using Microsoft.SqlServer.Management.Smo;
 using System;
 using System.Collections.Generic;
