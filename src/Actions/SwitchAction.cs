@@ -75,6 +75,7 @@ namespace OBRIVIA.Updater.Actions
             catch (Exception ex) when (ex is ConfigurationDatabaseNotFoundException
                                           || ex is ObriviaVersionNotFoundException)
             {
+                Settings.Cnf.IgnoreCancellationToken = true;
                 var exceptionMessage = ex.Message + $" The version '{SwitchSettings.Cnf.Version}' cannot be prepared for deployment.";
                 TrackingUtils.Log(exceptionMessage, LogLevel.Warning, null, nameof(StartOperation));
 

@@ -134,13 +134,13 @@ namespace OBRIVIA.Updater.Utils
                 RelocateFile dataFile = new()
                 {
                     LogicalFileName = dataFileName,
-                    PhysicalFileName = PathUtils.BuildDataFilePath(model.ServerInstance.DefaultFile, Settings.Cnf.ProjectName, Settings.Cnf.StartedAt)
+                    PhysicalFileName = PathUtils.BuildDataFilePath(model.ServerInstance.DefaultFile, newDatabaseName, Settings.Cnf.StartedAt)
                 };
 
                 RelocateFile logFile = new()
                 {
                     LogicalFileName = logFileName,
-                    PhysicalFileName = PathUtils.BuildLogFilePath(model.ServerInstance.DefaultFile, Settings.Cnf.ProjectName, Settings.Cnf.StartedAt)
+                    PhysicalFileName = PathUtils.BuildLogFilePath(model.ServerInstance.DefaultFile, newDatabaseName, Settings.Cnf.StartedAt)
                 };
 
                 restoreOperation.RelocateFiles.Add(dataFile);

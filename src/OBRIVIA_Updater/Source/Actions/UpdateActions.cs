@@ -45,6 +45,7 @@ namespace OBRIVIA.Updater.Actions
 
                 await DatabaseHelper.MarkVersionAsDownloaded(UpdateSettings.Cnf.NewVersion);
 
+                UpdateSettings.Cnf.Rollback.SetAllNewVersion(UpdateSettings.Cnf.NewVersion);
                 RollbackInfoSerializer.SaveToFile(UpdateSettings.Cnf.Rollback, Settings.Cnf.EncryptationKey, Settings.Cnf.StartedAt);
 
                 var warmUp = Task.Run(() => Settings.Cnf.Tracker.WarmUpApplicationAsync(deployedUrls.First(), Settings.Cnf.CallingApp.Context));
