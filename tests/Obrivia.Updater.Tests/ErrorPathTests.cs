@@ -55,4 +55,34 @@ public class ErrorPathTests
         Assert.Single(env.IisApplications());
         Assert.StartsWith("POST /status/completed ", Assert.Single(env.Notifications(1)));
     }
+
+    [Fact]
+    public void DeleteWhoseStagedConfigurationDatabaseIsGone_StillRemovesTheFilesAndMarksItDeleted()
+    {
+        using var env = BackendJobsTests.StagedAt110();
+        env.Scalar("master", "DROP DATABASE [Demo_1_1_0]");
+
+        string output = env.Run("DeleteVersion", "Start", env.DeleteRequest("1.1.0"));
+
+        Assert.Contains("Database 'Demo_1_1_0' does not exists. Skipping database deletion.", output);
+        Assert.Equal(["Demo", "Demo_Data", "Demo_Data_1_1_0"], env.Databases());
+        Assert.False(Directory.Exists(env.Version("1.1.0")));
+        Assert.Equal(-1L, env.Scalar("Demo", "SELECT VersionStatus FROM Versions WHERE VersionNumber = '1.1.0'"));
+        Assert.StartsWith("POST /status/completed ", env.Notifications(2)[1]);
+    }
+
+    [Fact]
+    public void SwitchWhoseVersionsDatabasesAreGone_SendsTheFailureAndMarksTheVersionDeleted()
+    {
+        using var env = BackendJobsTests.UpdatedTo110();
+        env.Scalar("master", "DROP DATABASE [Demo_1_0_0]");
+
+        env.Run("SwitchVersion", "Start", env.SwitchRequest("1.1.0", "1.0.0"));
+
+        var notification = env.Notifications(3)[2];
+        Assert.StartsWith("POST /status/failed ", notification);
+        Assert.Contains("\"errorCode\":1001,\"errorMessage\":\"Database \\u0027Demo_1_0_0\\u0027 does not exists.", notification);
+        Assert.Equal(-1L, env.Scalar("Demo", "SELECT VersionStatus FROM Versions WHERE VersionNumber = '1.0.0'"));
+        Assert.Equal(["Demo", "Demo_Data", "Demo_Data_1_0_0"], env.Databases());
+    }
 }

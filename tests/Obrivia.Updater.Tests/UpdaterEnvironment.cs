@@ -1,3 +1,4 @@
+using System.Data;
 using System.Diagnostics;
 using System.IO.Compression;
 using System.Net;
@@ -5,12 +6,15 @@ using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+using Microsoft.Data.SqlClient;
+using Microsoft.SqlServer.Dac;
 
 namespace Obrivia.Updater.Tests;
 
 /// <summary>
-/// One installation of the Obrivia front end in a temporary folder: the app with its settings and updater folder,
-/// the IIS stand-in's state file, a local NuGet feed and the status endpoint stand-in. The updater runs as a child process.
+/// One installation of the Obrivia front end or back end in a temporary folder: the app with its settings and updater folder,
+/// the IIS stand-in's state file, a local NuGet feed and the status endpoint stand-in; for the back end, also the SQL Server
+/// stand-in's server folder with the configuration database Demo and the data database Demo_Data. The updater runs as a child process.
 /// </summary>
 public sealed class UpdaterEnvironment : IDisposable
 {
@@ -20,21 +24,43 @@ public sealed class UpdaterEnvironment : IDisposable
     private readonly List<string> _notifications = [];
     private readonly string _endpointUrl;
 
-    public UpdaterEnvironment()
+    /// <param name="context">Frontend or Backend.</param>
+    /// <param name="backUpData">Whether DbConnectionStrings has the updater back up and update Demo_Data too.</param>
+    public UpdaterEnvironment(string context = "Frontend", bool backUpData = true)
     {
         Root = Directory.CreateTempSubdirectory("obrivia-").FullName;
         StartedAt = Base.AddMinutes(Interlocked.Increment(ref _runs));
+        Context = context;
         Write(Path.Combine(App, "index.html"), "1.0.0");
-        Write(Path.Combine(App, "conf", "appsettings.json"), "{ \"BackendEndpoint\": \"http://localhost/Demo.Backend\" }");
+        Write(Path.Combine(App, "conf", "appsettings.json"), IsBackend ? JsonSerializer.Serialize(new
+        {
+            FrontendEndpoint = "http://localhost/Demo.Frontend", ProjectName = "Demo", DisableCronJobs = false, MailSettings = new { Host = "smtp.demo" },
+            ConnectionStrings = new { ConfConnectionString = ConnectionString("Demo"), DataConnectionString = ConnectionString("Demo_Data") }
+        }) : "{ \"BackendEndpoint\": \"http://localhost/Demo.Backend\" }");
         Directory.CreateDirectory(Path.Combine(App, "updater"));
         Directory.CreateDirectory(Feed);
         Directory.CreateDirectory(Path.Combine(Root, "run"));
         Write(IisState, JsonSerializer.Serialize(new
         {
             Sites = new[] { new { Id = 1, Name = "Obrivia", Bindings = new[] { new { Protocol = "http", BindingInformation = "*:8080:" } },
-                Applications = new[] { new { Path = "/Demo.Frontend", ApplicationPoolName = "Demo.Frontend", VirtualDirectories = new[] { new { Path = "/", PhysicalPath = App } } } } } },
-            ApplicationPools = new[] { new { Name = "Demo.Frontend", State = "Started" } }
+                Applications = new[] { new { Path = "/Demo." + Context, ApplicationPoolName = "Demo." + Context, VirtualDirectories = new[] { new { Path = "/", PhysicalPath = App } } } } } },
+            ApplicationPools = new[] { new { Name = "Demo." + Context, State = "Started" } }
         }));
+        if (IsBackend)
+        {
+            Directory.CreateDirectory(Server);
+            Seed("Demo", $"""
+                CREATE TABLE DbConnectionStrings (ConnStringId TEXT, DacPacName TEXT, Active bit, UpdateDataModel bit);
+                INSERT INTO DbConnectionStrings VALUES ('ConfConnectionString', 'Demo', 1, 1), ('DataConnectionString', 'Demo_Data', 1, {(backUpData ? 1 : 0)}),
+                    ('ArchiveConnectionString', 'Demo_Archive', 0, 1);
+                CREATE TABLE Versions (VersionNumber TEXT PRIMARY KEY, VersionStatus INT, flxUpdatedDate TEXT);
+                INSERT INTO Versions VALUES ('1.0.0', 1, NULL), ('1.1.0', 2, NULL);
+                CREATE TABLE sys_procedures (name TEXT PRIMARY KEY, definition TEXT);
+                INSERT INTO sys_procedures VALUES ('pNet_TransferVersionRecords',
+                    'INSERT OR IGNORE INTO Versions SELECT VersionNumber, VersionStatus, flxUpdatedDate FROM temp.VersionRecords; SELECT COUNT(*) FROM temp.VersionRecords;');
+                """);
+            Seed("Demo_Data", "CREATE TABLE Items (Name TEXT); INSERT INTO Items VALUES ('apple');");
+        }
 
         var probe = new TcpListener(IPAddress.Loopback, 0);
         probe.Start();
@@ -51,22 +77,48 @@ public sealed class UpdaterEnvironment : IDisposable
 
     public string Root { get; }
     public DateTime StartedAt { get; }
-    public string App => Path.Combine(Root, "site", "Frontend");
+    public string Context { get; }
+    public bool IsBackend => Context == "Backend";
+    public string App => Path.Combine(Root, "site", Context);
     public string IisState => Path.Combine(Root, "iis.json");
     public string Feed => Path.Combine(Root, "feed");
-    public string PackageCache => Path.Combine(Root, "run", "C:", "ObriviaPackages", "Demo.Frontend", "cache");
-    public string Version(string version) => Path.Combine(Root, "site", ".versions", "Demo.Frontend." + version);
+    public string Server => Path.Combine(Root, "sql");
+    public string PackageCache => Path.Combine(Root, "run", "C:", "ObriviaPackages", "Demo." + Context, "cache");
+    public string Version(string version) => Path.Combine(Root, "site", ".versions", $"Demo.{Context}.{version}");
 
-    /// <summary>Puts a Demo.Frontend package into the feed; its content is an index.html holding the version.</summary>
+    /// <summary>
+    /// Puts the app's package into the feed; its content is an index.html holding the version. For the back end, also the
+    /// Demo.Conf.Database package, whose DACPACs log their deploy in the configuration database and add a price to Demo_Data's items.
+    /// </summary>
     public void AddPackage(string version)
     {
-        using var zip = ZipFile.Open(Path.Combine(Feed, $"Demo.Frontend.{version}.nupkg"), ZipArchiveMode.Create);
-        void Entry(string name, string text) { using var w = new StreamWriter(zip.CreateEntry(name).Open()); w.Write(text); }
-        Entry("Demo.Frontend.nuspec", "<?xml version=\"1.0\"?><package xmlns=\"http://schemas.microsoft.com/packaging/2013/05/nuspec.xsd\"><metadata>" +
-            $"<id>Demo.Frontend</id><version>{version}</version><authors>Obrivia</authors><description>Front end</description></metadata></package>");
-        Entry("tools/install.map.json", "{ \"Install\": [ { \"Source\": \"content\", \"Target\": \"\" } ] }");
-        Entry("content/index.html", version);
-        Entry("content/conf/appsettings.json", "{ \"BackendEndpoint\": \"\" }");
+        Package($"Demo.{Context}", version, ("content/index.html", version), ("content/conf/appsettings.json", "{ \"BackendEndpoint\": \"\" }"));
+        if (IsBackend)
+        {
+            Package("Demo.Conf.Database", version,
+                ("content/Demo.dacpac", Dacpac("CREATE TABLE DeployLog (Version TEXT, Origin TEXT);", "INSERT INTO DeployLog VALUES ('$(CurrentDacVersion)', '$(OriginDatabaseName)');")),
+                ("content/Demo_Data.dacpac", Dacpac("ALTER TABLE Items ADD COLUMN Price REAL;", "UPDATE Items SET Price = 1.5;")));
+        }
+    }
+
+    public string ConnectionString(string database) => $"Data Source={Server};Initial Catalog={database};Integrated Security=True";
+
+    /// <summary>The databases on the server, by name.</summary>
+    public string[] Databases()
+    {
+        var table = new DataTable();
+        using var connection = new SqlConnection(ConnectionString("master"));
+        connection.Open();
+        new SqlDataAdapter(new SqlCommand("SELECT name FROM databases ORDER BY name", connection)).Fill(table);
+        return [.. table.Rows.Cast<DataRow>().Select(row => (string)row[0])];
+    }
+
+    /// <summary>Runs a statement on a database and returns the first value it gives.</summary>
+    public object? Scalar(string database, string sql)
+    {
+        using var connection = new SqlConnection(ConnectionString(database));
+        connection.Open();
+        return new SqlCommand(sql, connection).ExecuteScalar();
     }
 
     /// <summary>Leaves a version under .versions, as an earlier update would.</summary>
@@ -121,8 +173,48 @@ public sealed class UpdaterEnvironment : IDisposable
     }
 
     private object Callback => new { Endpoint = _endpointUrl, Headers = new Dictionary<string, string> { [".AspNet.SharedCookie"] = "session-" + StartedAt.Ticks } };
-    private object CallingApp => new { Protocol = "http", PhysicalPath = App, Context = 0, Hosting = 0, IIS = new { InstanceId = 1, PoolName = "Demo.Frontend", VirtualPath = "/Demo.Frontend" } };
-    private object CompanionApp => new { Protocol = "http", PhysicalPath = Path.Combine(Root, "site", "Backend"), Context = 1, Hosting = 0, IIS = new { InstanceId = 1, PoolName = "Demo.Backend", VirtualPath = "/Demo.Backend" } };
+    private object CallingApp => AppData(Context, IsBackend ? 1 : 0);
+    private object CompanionApp => IsBackend ? AppData("Frontend", 0) : AppData("Backend", 1);
+
+    private object AppData(string name, int context) =>
+        new { Protocol = "http", PhysicalPath = Path.Combine(Root, "site", name), Context = context, Hosting = 0, IIS = new { InstanceId = 1, PoolName = "Demo." + name, VirtualPath = "/Demo." + name } };
+
+    private void Package(string id, string version, params (string Name, object Content)[] entries)
+    {
+        using var zip = ZipFile.Open(Path.Combine(Feed, $"{id}.{version}.nupkg"), ZipArchiveMode.Create);
+        Entry(zip, $"{id}.nuspec", "<?xml version=\"1.0\"?><package xmlns=\"http://schemas.microsoft.com/packaging/2013/05/nuspec.xsd\"><metadata>" +
+            $"<id>{id}</id><version>{version}</version><authors>Obrivia</authors><description>{id}</description></metadata></package>");
+        Entry(zip, "tools/install.map.json", "{ \"Install\": [ { \"Source\": \"content\", \"Target\": \"\" } ] }");
+        foreach (var (name, content) in entries) Entry(zip, name, content);
+    }
+
+    private static void Entry(ZipArchive zip, string name, object content)
+    {
+        using var stream = zip.CreateEntry(name).Open();
+        stream.Write(content as byte[] ?? Encoding.UTF8.GetBytes((string)content));
+    }
+
+    /// <summary>A DACPAC as the SQL Server stand-in reads it: a zip with its pre- and post-deployment scripts.</summary>
+    private static byte[] Dacpac(string preDeploy, string postDeploy)
+    {
+        var bytes = new MemoryStream();
+        using (var zip = new ZipArchive(bytes, ZipArchiveMode.Create))
+        {
+            Entry(zip, "model.xml", "<DataSchemaModel />");
+            Entry(zip, "predeploy.sql", preDeploy);
+            Entry(zip, "postdeploy.sql", postDeploy);
+        }
+
+        return bytes.ToArray();
+    }
+
+    /// <summary>Creates a database on the server by deploying a DACPAC whose post-deployment script fills it.</summary>
+    private void Seed(string database, string postDeploy)
+    {
+        string dacpac = Path.Combine(Root, database + ".dacpac");
+        File.WriteAllBytes(dacpac, Dacpac("", postDeploy));
+        new DacServices(ConnectionString("master")).Deploy(DacPackage.Load(dacpac, DacSchemaModelStorageType.Memory), database, true, new DacDeployOptions());
+    }
 
     private JsonNode Iis() => JsonNode.Parse(File.ReadAllText(IisState))!;
 
