@@ -85,4 +85,18 @@ public class ErrorPathTests
         Assert.Equal(-1L, env.Scalar("Demo", "SELECT VersionStatus FROM Versions WHERE VersionNumber = '1.0.0'"));
         Assert.Equal(["Demo", "Demo_Data", "Demo_Data_1_0_0"], env.Databases());
     }
+
+    [Fact]
+    public void UpdateWhoseDacpacFails_WritesTheDeployReportAndSendsNothing()
+    {
+        using var env = new UpdaterEnvironment("Backend");
+        env.AddPackage("1.1.0", confPostDeploy: "INSERT INTO MissingTable VALUES ('$(CurrentDacVersion)');");
+
+        env.Run("UpdateVersion", "Start", env.UpdateRequest("1.0.0", "1.1.0"));
+
+        string report = File.ReadAllText(Path.Combine(env.App, "updater", "logs", $"deploy_log_Demo_1_1_0_{env.StartedAt:yyyyMMddHHmmss}.sql"));
+        Assert.Contains("INSERT INTO MissingTable VALUES ('1.1.0');", report);
+        Assert.Equal(2L, env.Scalar("Demo", "SELECT VersionStatus FROM Versions WHERE VersionNumber = '1.1.0'"));
+        Assert.Empty(env.Notifications(0));
+    }
 }

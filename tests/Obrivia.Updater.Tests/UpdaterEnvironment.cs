@@ -88,15 +88,16 @@ public sealed class UpdaterEnvironment : IDisposable
 
     /// <summary>
     /// Puts the app's package into the feed; its content is an index.html holding the version. For the back end, also the
-    /// Demo.Conf.Database package, whose DACPACs log their deploy in the configuration database and add a price to Demo_Data's items.
+    /// Demo.Conf.Database package, whose DACPACs log their deploy in the configuration database (or run the given post-deployment
+    /// script there) and add a price to Demo_Data's items.
     /// </summary>
-    public void AddPackage(string version)
+    public void AddPackage(string version, string confPostDeploy = "INSERT INTO DeployLog VALUES ('$(CurrentDacVersion)', '$(OriginDatabaseName)');")
     {
         Package($"Demo.{Context}", version, ("content/index.html", version), ("content/conf/appsettings.json", "{ \"BackendEndpoint\": \"\" }"));
         if (IsBackend)
         {
             Package("Demo.Conf.Database", version,
-                ("content/Demo.dacpac", Dacpac("CREATE TABLE DeployLog (Version TEXT, Origin TEXT);", "INSERT INTO DeployLog VALUES ('$(CurrentDacVersion)', '$(OriginDatabaseName)');")),
+                ("content/Demo.dacpac", Dacpac("CREATE TABLE DeployLog (Version TEXT, Origin TEXT);", confPostDeploy)),
                 ("content/Demo_Data.dacpac", Dacpac("ALTER TABLE Items ADD COLUMN Price REAL;", "UPDATE Items SET Price = 1.5;")));
         }
     }
