@@ -8,15 +8,15 @@ using Microsoft.Data.SqlClient;
 
 namespace Microsoft.SqlServer.Dac
 {
-    public enum DacSchemaModelStorageType { File, Memory }
+    public enum DacSchemaModelStorageType { Memory }
 
-    public enum DacOperationStatus { Pending, Running, Completed, Faulted, Cancelled }
+    public enum DacOperationStatus { Running, Completed, Faulted }
 
     public sealed class DacPackage
     {
         private DacPackage(string name, string preDeploy, string postDeploy) => (Name, PreDeploy, PostDeploy) = (name, preDeploy, postDeploy);
 
-        public string Name { get; }
+        internal string Name { get; }
 
         internal string PreDeploy { get; }
 

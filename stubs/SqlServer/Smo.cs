@@ -22,13 +22,13 @@ namespace Microsoft.SqlServer.Management.Common
 
 namespace Microsoft.SqlServer.Management.Smo
 {
-    public enum BackupActionType { Database, Files, Log }
+    public enum BackupActionType { Database }
 
-    public enum BackupCompressionOptions { Default, On, Off }
+    public enum BackupCompressionOptions { On }
 
-    public enum BackupTruncateLogType { TruncateOnly, NoTruncate, Truncate }
+    public enum BackupTruncateLogType { Truncate }
 
-    public enum DeviceType { LogicalDevice, Tape, File, Pipe, VirtualDevice, Url }
+    public enum DeviceType { File }
 
     public sealed class Server(ServerConnection serverConnection)
     {
