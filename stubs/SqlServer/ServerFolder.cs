@@ -85,7 +85,7 @@ namespace Microsoft.Data.SqlClient
             return command.ExecuteNonQuery();
         }
 
-        private static SqliteCommand Command(SqliteConnection connection, string sql, params object?[] values)
+        internal static SqliteCommand Command(SqliteConnection connection, string sql, params object?[] values)
         {
             var command = connection.CreateCommand();
             command.CommandText = sql;

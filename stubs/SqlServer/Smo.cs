@@ -197,9 +197,8 @@ namespace Microsoft.SqlServer.Management.Smo
 
             string dataName, logName;
             using (var backup = ServerFolder.OpenFile(file))
-            using (var command = backup.CreateCommand())
+            using (var command = ServerFolder.Command(backup, "SELECT data_name, log_name FROM backup_header"))
             {
-                command.CommandText = "SELECT data_name, log_name FROM backup_header";
                 using var reader = command.ExecuteReader();
                 reader.Read();
                 (dataName, logName) = (reader.GetString(0), reader.GetString(1));

@@ -181,9 +181,7 @@ namespace Microsoft.Data.SqlClient
         private string ProcedureBody(SqliteConnection sqlite)
         {
             string name = CommandText.Split('.').Last().Trim('[', ']');
-            using var command = sqlite.CreateCommand();
-            command.CommandText = "SELECT definition FROM sys_procedures WHERE name = $name";
-            command.Parameters.AddWithValue("$name", name);
+            using var command = ServerFolder.Command(sqlite, "SELECT definition FROM sys_procedures WHERE name = $p0", name);
             return command.ExecuteScalar() as string ?? throw new SqlException($"Could not find stored procedure '{CommandText}'.");
         }
 

@@ -5,7 +5,7 @@ namespace Obrivia.Updater.Tests;
 /// </summary>
 public class BackendJobsTests
 {
-    private const string VersionStatus = "SELECT VersionStatus FROM Versions WHERE VersionNumber = '{0}'";
+    internal const string VersionStatus = "SELECT VersionStatus FROM Versions WHERE VersionNumber = '{0}'";
 
     [Fact]
     public void UpdateStart_CopiesTheDatabasesUnderTheNewVersionAndDeploysIntoTheCopies()

@@ -67,7 +67,7 @@ public class ErrorPathTests
         Assert.Contains("Database 'Demo_1_1_0' does not exists. Skipping database deletion.", output);
         Assert.Equal(["Demo", "Demo_Data", "Demo_Data_1_1_0"], env.Databases());
         Assert.False(Directory.Exists(env.Version("1.1.0")));
-        Assert.Equal(-1L, env.Scalar("Demo", "SELECT VersionStatus FROM Versions WHERE VersionNumber = '1.1.0'"));
+        Assert.Equal(-1L, env.Scalar("Demo", string.Format(BackendJobsTests.VersionStatus, "1.1.0")));
         Assert.StartsWith("POST /status/completed ", env.Notifications(2)[1]);
     }
 
@@ -82,7 +82,7 @@ public class ErrorPathTests
         var notification = env.Notifications(3)[2];
         Assert.StartsWith("POST /status/failed ", notification);
         Assert.Contains("\"errorCode\":1001,\"errorMessage\":\"Database \\u0027Demo_1_0_0\\u0027 does not exists.", notification);
-        Assert.Equal(-1L, env.Scalar("Demo", "SELECT VersionStatus FROM Versions WHERE VersionNumber = '1.0.0'"));
+        Assert.Equal(-1L, env.Scalar("Demo", string.Format(BackendJobsTests.VersionStatus, "1.0.0")));
         Assert.Equal(["Demo", "Demo_Data", "Demo_Data_1_0_0"], env.Databases());
     }
 
@@ -96,7 +96,7 @@ public class ErrorPathTests
 
         string report = File.ReadAllText(Path.Combine(env.App, "updater", "logs", $"deploy_log_Demo_1_1_0_{env.StartedAt:yyyyMMddHHmmss}.sql"));
         Assert.Contains("INSERT INTO MissingTable VALUES ('1.1.0');", report);
-        Assert.Equal(2L, env.Scalar("Demo", "SELECT VersionStatus FROM Versions WHERE VersionNumber = '1.1.0'"));
+        Assert.Equal(2L, env.Scalar("Demo", string.Format(BackendJobsTests.VersionStatus, "1.1.0")));
         Assert.Empty(env.Notifications(0));
     }
 }
