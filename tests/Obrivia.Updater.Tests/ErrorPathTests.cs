@@ -30,6 +30,28 @@ public class ErrorPathTests
     }
 
     [Fact]
+    public void UpdateToAVersionTheFeedLacks_SendsTheFailedStepAndRollsBack()
+    {
+        using var env = new UpdaterEnvironment();
+        env.AddPackage("1.1.0");
+        string settings = File.ReadAllText(Path.Combine(env.App, "conf", "appsettings.json"));
+        string[] applications = env.IisApplications(), pools = env.IisPools();
+
+        string output = env.Run("UpdateVersion", "Start", env.UpdateRequest("1.0.0", "2.0.0"));
+
+        Assert.Contains("Starting rollback process due to update failure or cancellation.", output);
+        var notification = Assert.Single(env.Notifications(1));
+        Assert.StartsWith("POST /status/failed ", notification);
+        Assert.Contains("\"failedAction\":1,\"failedOperation\":1,\"errorCode\":1002,\"errorMessage\":\"No version could be obtained for package", notification);
+        Assert.Contains("\"failedStep\":1,", notification);
+        Assert.Empty(Directory.GetFileSystemEntries(Path.GetDirectoryName(env.Version("2.0.0"))!));
+        Assert.Equal("1.0.0", File.ReadAllText(Path.Combine(env.App, "index.html")));
+        Assert.Equal(settings, File.ReadAllText(Path.Combine(env.App, "conf", "appsettings.json")));
+        Assert.Equal(applications, env.IisApplications());
+        Assert.Equal(pools, env.IisPools());
+    }
+
+    [Fact]
     public void UpdateToTheCurrentVersion_StopsWithItsWarningAndDeploysNothing()
     {
         using var env = new UpdaterEnvironment();
