@@ -316,10 +316,11 @@ public static class DatabaseHelper
             // Verify each database that will be switched
             foreach (DatabaseModel model in _dataModels.Values)
             {
-                if (!await DatabaseUtils.DatabaseExists(model.MasterConnectionString, model.DatabaseName))
+                string databaseName = StagedDatabaseName(model, SwitchSettings.Cnf.Version);
+                if (!await DatabaseUtils.DatabaseExists(model.MasterConnectionString, databaseName))
                 {
                     TrackingUtils.Log(
-                        $"Database '{model.DatabaseName}' does not exist. Switch cannot proceed.",
+                        $"Database '{databaseName}' does not exist. Switch cannot proceed.",
                         LogLevel.Warning);
                     return false;
                 }
@@ -367,16 +368,18 @@ public static class DatabaseHelper
 
             foreach (DatabaseModel model in inactiveDbs)
             {
+                string databaseName = StagedDatabaseName(model, DeleteSettings.Cnf.Version);
+
                 // Check if database exists before attempting deletion
-                if (!await DatabaseUtils.DatabaseExists(model.MasterConnectionString, model.DatabaseName))
+                if (!await DatabaseUtils.DatabaseExists(model.MasterConnectionString, databaseName))
                 {
-                    TrackingUtils.Log($"Database '{model.DatabaseName}' does not exists. Skipping database deletion.", LogLevel.Warning);
+                    TrackingUtils.Log($"Database '{databaseName}' does not exists. Skipping database deletion.", LogLevel.Warning);
                     continue;
                 }
 
                 // Delete database using master connection string  
-                TrackingUtils.Log($"Deleting database '{model.DatabaseName}' associated with staged version.", LogLevel.Information);
-                await DatabaseUtils.DeleteDB(model.MasterConnectionString, model.DatabaseName);
+                TrackingUtils.Log($"Deleting database '{databaseName}' associated with staged version.", LogLevel.Information);
+                await DatabaseUtils.DeleteDB(model.MasterConnectionString, databaseName);
             }
 
             TrackingUtils.Log($"Completed deletion of all databases related to version '{DeleteSettings.Cnf.Version}'.", LogLevel.Information);
@@ -392,6 +395,13 @@ public static class DatabaseHelper
             throw new Exception($"Unexpected error while deleting databases of version '{DeleteSettings.Cnf.Version}'", ex);
         }
     }
+
+    /// <summary>
+    /// Name of a database in a staged version: a database that the update backs up is staged as a copy under its versioned name,
+    /// except the configuration database, whose staged connection string already holds that name.
+    /// </summary>
+    private static string StagedDatabaseName(DatabaseModel model, string version) =>
+        model.ShouldUpdateDatabase && model.ShouldCreateBackup && !model.IsConf ? PathUtils.BuildDatabaseName(model.DatabaseName, version) : model.DatabaseName;
 
     /// <summary>
     /// Marks a version as available by updating its VersionStatus to "Available"
