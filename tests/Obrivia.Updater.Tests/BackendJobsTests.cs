@@ -82,8 +82,8 @@ public class BackendJobsTests
     [Fact]
     public void DeleteStart_DropsTheStagedVersionsDatabasesAndMarksItDeleted()
     {
-        using var env = StagedAt110(backUpData: false);
-        Assert.Equal(["Demo", "Demo_1_1_0", "Demo_Data"], env.Databases());
+        using var env = StagedAt110();
+        Assert.Equal(["Demo", "Demo_1_1_0", "Demo_Data", "Demo_Data_1_1_0"], env.Databases());
 
         env.Run("DeleteVersion", "Start", env.DeleteRequest("1.1.0"));
 
@@ -94,9 +94,9 @@ public class BackendJobsTests
     }
 
     /// <summary>A back end at 1.0.0 whose update to 1.1.0 has started, so that 1.1.0 is staged with its databases.</summary>
-    internal static UpdaterEnvironment StagedAt110(bool backUpData = true)
+    internal static UpdaterEnvironment StagedAt110()
     {
-        var env = new UpdaterEnvironment("Backend", backUpData);
+        var env = new UpdaterEnvironment("Backend");
         env.AddPackage("1.1.0");
         env.Run("UpdateVersion", "Start", env.UpdateRequest("1.0.0", "1.1.0"));
         return env;

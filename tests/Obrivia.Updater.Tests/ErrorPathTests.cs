@@ -93,19 +93,22 @@ public class ErrorPathTests
         Assert.StartsWith("POST /status/completed ", env.Notifications(2)[1]);
     }
 
-    [Fact]
-    public void SwitchWhoseVersionsDatabasesAreGone_SendsTheFailureAndMarksTheVersionDeleted()
+    [Theory]
+    [InlineData("Demo_1_0_0", "Database \\u0027Demo_1_0_0\\u0027 does not exists.")]
+    [InlineData("Demo_Data_1_0_0", "Some required databases do not exist.")]
+    public void SwitchWhoseStagedDatabaseIsGone_SendsTheFailureMarksTheVersionDeletedAndRenamesNothing(string gone, string message)
     {
         using var env = BackendJobsTests.UpdatedTo110();
-        env.Scalar("master", "DROP DATABASE [Demo_1_0_0]");
+        env.Scalar("master", $"DROP DATABASE [{gone}]");
 
         env.Run("SwitchVersion", "Start", env.SwitchRequest("1.1.0", "1.0.0"));
 
         var notification = env.Notifications(3)[2];
         Assert.StartsWith("POST /status/failed ", notification);
-        Assert.Contains("\"errorCode\":1001,\"errorMessage\":\"Database \\u0027Demo_1_0_0\\u0027 does not exists.", notification);
+        Assert.Contains("\"errorCode\":1001,\"errorMessage\":\"" + message, notification);
         Assert.Equal(-1L, env.Scalar("Demo", string.Format(BackendJobsTests.VersionStatus, "1.0.0")));
-        Assert.Equal(["Demo", "Demo_Data", "Demo_Data_1_0_0"], env.Databases());
+        Assert.Equal(new[] { "Demo", "Demo_1_0_0", "Demo_Data", "Demo_Data_1_0_0" }.Except([gone]), env.Databases());
+        Assert.Equal(1.5, env.Scalar("Demo_Data", "SELECT Price FROM Items"));
     }
 
     [Fact]

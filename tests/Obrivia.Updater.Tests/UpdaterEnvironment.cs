@@ -25,8 +25,7 @@ public sealed class UpdaterEnvironment : IDisposable
     private readonly string _endpointUrl;
 
     /// <param name="context">Frontend or Backend.</param>
-    /// <param name="backUpData">Whether DbConnectionStrings has the updater back up and update Demo_Data too.</param>
-    public UpdaterEnvironment(string context = "Frontend", bool backUpData = true)
+    public UpdaterEnvironment(string context = "Frontend")
     {
         Root = Directory.CreateTempSubdirectory("obrivia-").FullName;
         StartedAt = Base.AddMinutes(Interlocked.Increment(ref _runs));
@@ -49,9 +48,9 @@ public sealed class UpdaterEnvironment : IDisposable
         if (IsBackend)
         {
             Directory.CreateDirectory(Server);
-            Seed("Demo", $"""
+            Seed("Demo", """
                 CREATE TABLE DbConnectionStrings (ConnStringId TEXT, DacPacName TEXT, Active bit, UpdateDataModel bit);
-                INSERT INTO DbConnectionStrings VALUES ('ConfConnectionString', 'Demo', 1, 1), ('DataConnectionString', 'Demo_Data', 1, {(backUpData ? 1 : 0)}),
+                INSERT INTO DbConnectionStrings VALUES ('ConfConnectionString', 'Demo', 1, 1), ('DataConnectionString', 'Demo_Data', 1, 1),
                     ('ArchiveConnectionString', 'Demo_Archive', 0, 1);
                 CREATE TABLE Versions (VersionNumber TEXT PRIMARY KEY, VersionStatus INT, flxUpdatedDate TEXT);
                 INSERT INTO Versions VALUES ('1.0.0', 1, NULL), ('1.1.0', 2, NULL);
