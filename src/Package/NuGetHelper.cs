@@ -345,7 +345,7 @@ namespace OBRIVIA.Updater.Package
                         clientPolicyContext: NuGet.Packaging.Signing.ClientPolicyContext.GetClientPolicy(nugetSettings, _nugetLogger),
                         logger: _nugetLogger);
 
-                string? dir = Directory.EnumerateDirectories(destinationPath, packageId + "*").FirstOrDefault();
+                string? dir = Directory.EnumerateDirectories(destinationPath, packageId + ".*").FirstOrDefault(d => NuGetVersion.TryParse(Path.GetFileName(d)[packageId.Length..].TrimStart('.'), out _));
                 await FileSystemUtils.DeleteDirectoryAsync(dir, true);
 
                 await PackageExtractor.ExtractPackageAsync(

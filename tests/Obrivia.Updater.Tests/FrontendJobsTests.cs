@@ -26,6 +26,20 @@ public class FrontendJobsTests
     }
 
     [Fact]
+    public void UpdateStart_InstallsSingleFilesAndADependencyWhoseIdBeginsTheApps()
+    {
+        using var env = new UpdaterEnvironment();
+        env.AddPackageWithDependency("1.1.0");
+
+        env.Run("UpdateVersion", "Start", env.UpdateRequest("1.0.0", "1.1.0"));
+
+        Assert.Equal("1.1.0", File.ReadAllText(Path.Combine(env.Version("1.1.0"), "index.html")));
+        Assert.Contains("http://localhost/Demo.Backend.1.1.0", File.ReadAllText(Path.Combine(env.Version("1.1.0"), "conf", "appsettings.json")));
+        Assert.Equal("1.1.0", File.ReadAllText(Path.Combine(env.Version("1.1.0"), "lib", "shared.js")));
+        Assert.StartsWith("POST /status/completed ", Assert.Single(env.Notifications(1)));
+    }
+
+    [Fact]
     public void UpdateCommit_MovesTheNewVersionIntoTheAppAndKeepsTheOldOne()
     {
         using var env = new UpdaterEnvironment();

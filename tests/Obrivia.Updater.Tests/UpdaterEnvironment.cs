@@ -92,13 +92,26 @@ public sealed class UpdaterEnvironment : IDisposable
     /// </summary>
     public void AddPackage(string version, string confPostDeploy = "INSERT INTO DeployLog VALUES ('$(CurrentDacVersion)', '$(OriginDatabaseName)');")
     {
-        Package($"Demo.{Context}", version, ("content/index.html", version), ("content/conf/appsettings.json", "{ \"BackendEndpoint\": \"\" }"));
+        Package($"Demo.{Context}", version, "", ContentMap, ("content/index.html", version), ("content/conf/appsettings.json", "{ \"BackendEndpoint\": \"\" }"));
         if (IsBackend)
         {
-            Package("Demo.Conf.Database", version,
+            Package("Demo.Conf.Database", version, "", ContentMap,
                 ("content/Demo.dacpac", Dacpac("CREATE TABLE DeployLog (Version TEXT, Origin TEXT);", confPostDeploy)),
                 ("content/Demo_Data.dacpac", Dacpac("ALTER TABLE Items ADD COLUMN Price REAL;", "UPDATE Items SET Price = 1.5;")));
         }
+    }
+
+    /// <summary>
+    /// Puts the app's package into the feed with an install map of single files, depending on a package Demo (whose id begins
+    /// the app's) that brings lib/shared.js.
+    /// </summary>
+    public void AddPackageWithDependency(string version)
+    {
+        Package("Demo", version, "", ContentMap, ("lib/shared.js", version));
+        Package($"Demo.{Context}", version, $"<dependencies><dependency id=\"Demo\" version=\"{version}\" /></dependencies>", """
+            { "Install": [ { "Source": "content/index.html", "Target": "index.html" }, { "Source": "content/conf/appsettings.json", "Target": "conf/appsettings.json" } ],
+              "Dependencies": [ { "Id": "Demo", "Include": [ { "Source": "lib/shared.js", "Target": "lib/shared.js" } ] } ] }
+            """, ("content/index.html", version), ("content/conf/appsettings.json", "{ \"BackendEndpoint\": \"\" }"));
     }
 
     public string ConnectionString(string database) => $"Data Source={Server};Initial Catalog={database};Integrated Security=True";
@@ -179,12 +192,14 @@ public sealed class UpdaterEnvironment : IDisposable
     private object AppData(string name, int context) =>
         new { Protocol = "http", PhysicalPath = Path.Combine(Root, "site", name), Context = context, Hosting = 0, IIS = new { InstanceId = 1, PoolName = "Demo." + name, VirtualPath = "/Demo." + name } };
 
-    private void Package(string id, string version, params (string Name, object Content)[] entries)
+    private const string ContentMap = "{ \"Install\": [ { \"Source\": \"content\", \"Target\": \"\" } ] }";
+
+    private void Package(string id, string version, string dependencies, string installMap, params (string Name, object Content)[] entries)
     {
         using var zip = ZipFile.Open(Path.Combine(Feed, $"{id}.{version}.nupkg"), ZipArchiveMode.Create);
         Entry(zip, $"{id}.nuspec", "<?xml version=\"1.0\"?><package xmlns=\"http://schemas.microsoft.com/packaging/2013/05/nuspec.xsd\"><metadata>" +
-            $"<id>{id}</id><version>{version}</version><authors>Obrivia</authors><description>{id}</description></metadata></package>");
-        Entry(zip, "tools/install.map.json", "{ \"Install\": [ { \"Source\": \"content\", \"Target\": \"\" } ] }");
+            $"<id>{id}</id><version>{version}</version><authors>Obrivia</authors><description>{id}</description>{dependencies}</metadata></package>");
+        Entry(zip, "tools/install.map.json", installMap);
         foreach (var (name, content) in entries) Entry(zip, name, content);
     }
 

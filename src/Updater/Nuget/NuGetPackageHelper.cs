@@ -65,6 +65,7 @@ internal static class NuGetPackageHelper
             else
             {
                 //copy file
+                Directory.CreateDirectory(Path.GetDirectoryName(targetPath)!);
                 File.Copy(sourcePath, targetPath, overwrite: true);
             }
         }
