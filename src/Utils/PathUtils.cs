@@ -279,14 +279,14 @@ namespace OBRIVIA.Updater.Utils
         public static string BuildPackageBasePath(string packageNamespace, AvailableNuGetPackages packageType)
         {
             var packageId = packageNamespace + "." + packageType.Name();
-            var cacheRoot = Path.GetFullPath(Path.Combine("C:", "ObriviaPackages"));
+            var cacheRoot = Path.GetFullPath(Path.Combine("C:" + Path.DirectorySeparatorChar, "ObriviaPackages"));
             return Path.Combine(cacheRoot, packageId);
         }
 
         public static string BuildCachePath(string packageNamespace, AvailableNuGetPackages packageType)
         {
             var packageId = packageNamespace + "." + packageType.Name();
-            var cacheRoot = Path.GetFullPath(Path.Combine("C:", "ObriviaPackages"));
+            var cacheRoot = Path.GetFullPath(Path.Combine("C:" + Path.DirectorySeparatorChar, "ObriviaPackages"));
             var packageBase = Path.Combine(cacheRoot, packageId);
             return Path.Combine(packageBase, "cache");
         }
