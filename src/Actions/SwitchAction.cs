@@ -91,7 +91,7 @@ namespace OBRIVIA.Updater.Actions
                 SwitchSettings.Cnf.StartedAt
             );
             }
-            catch (Exception e)
+            catch (Exception e) when (e is OperationCanceledException)
             {
                 if (e is OperationCanceledException)
                 {
@@ -131,7 +131,7 @@ namespace OBRIVIA.Updater.Actions
                 TrackingUtils.Log($"Version switch completed successfully for '{Settings.Cnf.CallingApp.Context}'.", LogLevel.Information, null, nameof(CommitOperation));
 
             }
-            catch (Exception e)
+            catch (Exception e) when (e is OperationCanceledException)
             {
                 if (e is OperationCanceledException)
                 {

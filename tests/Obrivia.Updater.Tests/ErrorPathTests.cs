@@ -112,16 +112,47 @@ public class ErrorPathTests
     }
 
     [Fact]
-    public void UpdateWhoseDacpacFails_WritesTheDeployReportAndSendsNothing()
+    public void UpdateWhoseDacpacFails_WritesTheDeployReportSendsNothingAndEndsWithTheError()
     {
         using var env = new UpdaterEnvironment("Backend");
         env.AddPackage("1.1.0", confPostDeploy: "INSERT INTO MissingTable VALUES ('$(CurrentDacVersion)');");
 
-        env.Run("UpdateVersion", "Start", env.UpdateRequest("1.0.0", "1.1.0"));
+        string output = env.Run("UpdateVersion", "Start", env.UpdateRequest("1.0.0", "1.1.0"));
+
+        Assert.Contains("[ERROR] Unexpected error: ", output);
+        Assert.Equal(1, env.ExitCode);
 
         string report = File.ReadAllText(Path.Combine(env.App, "updater", "logs", $"deploy_log_Demo_1_1_0_{env.StartedAt:yyyyMMddHHmmss}.sql"));
         Assert.Contains("INSERT INTO MissingTable VALUES ('1.1.0');", report);
         Assert.Equal(2L, env.Scalar("Demo", string.Format(BackendJobsTests.VersionStatus, "1.1.0")));
+        Assert.Empty(env.Notifications(0));
+    }
+
+    [Fact]
+    public void SwitchStartWhoseSiteIsGone_EndsWithTheErrorAndExitCode1()
+    {
+        using var env = new UpdaterEnvironment();
+        env.StageVersion("0.9.0");
+        File.WriteAllText(env.IisState, File.ReadAllText(env.IisState).Replace("\"Id\":1", "\"Id\":2"));
+
+        string output = env.Run("SwitchVersion", "Start", env.SwitchRequest("1.0.0", "0.9.0"));
+
+        Assert.Contains("[ERROR] Unexpected error: Error creating application with VirtualPath '/Demo.Frontend.0.9.0': No site could be found with the id '1'", output);
+        Assert.Equal(1, env.ExitCode);
+        Assert.Empty(env.Notifications(0));
+    }
+
+    [Theory]
+    [InlineData("UpdateVersion")]
+    [InlineData("SwitchVersion")]
+    public void CommitOfAVersionThatIsNotStaged_EndsWithTheErrorAndExitCode1(string action)
+    {
+        using var env = new UpdaterEnvironment();
+
+        string output = env.Run(action, "Commit", action == "UpdateVersion" ? env.UpdateRequest("1.0.0", "1.1.0") : env.SwitchRequest("1.0.0", "0.9.0"));
+
+        Assert.Contains("[ERROR] Unexpected error: ", output);
+        Assert.Equal(1, env.ExitCode);
         Assert.Empty(env.Notifications(0));
     }
 }

@@ -76,6 +76,7 @@ public sealed class UpdaterEnvironment : IDisposable
 
     public string Root { get; }
     public DateTime StartedAt { get; }
+    public int ExitCode { get; private set; }
     public string Context { get; }
     public bool IsBackend => Context == "Backend";
     public string App => Path.Combine(Root, "site", Context);
@@ -160,6 +161,7 @@ public sealed class UpdaterEnvironment : IDisposable
         using var updater = Start("Obrivia.Updater.dll", [action, operation, base64, failedOperation, errorCode], line => { lock (output) output.AppendLine(line); });
         if (!updater.WaitForExit(TimeSpan.FromMinutes(2))) { updater.Kill(true); throw new TimeoutException(output.ToString()); }
         updater.WaitForExit();
+        ExitCode = updater.ExitCode;
         return output.ToString();
     }
 

@@ -49,6 +49,7 @@ public class Program
 		catch (Exception ex)
 		{
 			Console.Error.WriteLine($"[ERROR] Unexpected error: {ex.Message}");
+			Environment.ExitCode = 1;
 		}
 	}
 }

@@ -53,7 +53,7 @@ namespace OBRIVIA.Updater.Actions
                     Settings.Cnf.Action, Settings.Cnf.Operation, UpdateSettings.Cnf.NewVersion, Settings.Cnf.StartedAt));
                 TrackingUtils.Log($"New version preparation completed successfully for '{Settings.Cnf.CallingApp.Context}'.", LogLevel.Information, null);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is OperationCanceledException)
             {
                 if (ex is OperationCanceledException)
                 {
@@ -83,7 +83,7 @@ namespace OBRIVIA.Updater.Actions
                     Settings.Cnf.Action, Settings.Cnf.Operation, UpdateSettings.Cnf.NewVersion, Settings.Cnf.StartedAt));
                 TrackingUtils.Log($"Version switch completed successfully for '{Settings.Cnf.CallingApp.Context}'.", LogLevel.Information, null);
             }
-            catch (Exception ex)
+            catch (Exception ex) when (ex is OperationCanceledException)
             {
                 if (ex is OperationCanceledException)
                 {
