@@ -1,148 +1,147 @@
 using OBRIVIA.Updater.Actions;
 using OBRIVIA.Updater.Models;
-using OBRIVIA.Updater.Rollback;
-using Microsoft.Extensions.Logging;
+using OBRIVIA.Updater.Tracking;
+using OBRIVIA.Updater.Utils;
 
 namespace OBRIVIA.Updater.Configuration
 {
     /// <summary>
-    /// Represents the settings for the update operation. Inherits from the base <see cref="Settings"/> class.
+    /// Base settings of one updater run: the request data shared by every action, the tracker and the cancellation state.
+    /// The instance given to <see cref="Initialize"/> is the one every component reads through <see cref="Cnf"/>.
     /// </summary>
-    public class UpdateSettings : Settings
+    public abstract class Settings
     {
-        private readonly UpdateMetadata _metadata;
-        private readonly AppInstanceData _companionApp;
-        private readonly UpdateActions _actions;
-        private RollbackInfo _rollback;
+        private readonly CancellationTokenSource _cancellationSource = new();
+
         /// <summary>
-        /// Initializes a new instance of the <see cref="UpdateSettings"/> class.
+        /// Initializes the settings shared by every action.
         /// </summary>
-        /// <param name="request">The update request containing callback URL and other parameters.</param>
-        /// <param name="operation">The operation type to be performed (e.g., install, rollback, or commit).</param>
-        public UpdateSettings(UpdaterUpdateRequest request, UpdaterOperation operation) : base(
-           request.CallingApp, request.Metadata.ProjectName, request.Callback, UpdaterAction.UpdateVersion, operation, request.StartedAt)
+        /// <param name="callingApp">The application instance that invoked the updater.</param>
+        /// <param name="projectName">The name of the project.</param>
+        /// <param name="callback">The status endpoint and headers of the admin application.</param>
+        /// <param name="action">The requested action.</param>
+        /// <param name="operation">The requested operation.</param>
+        /// <param name="startedAt">The timestamp when the process started.</param>
+        protected Settings(AppInstanceData callingApp, string projectName, StatusCallback callback, UpdaterAction action, UpdaterOperation operation, DateTime startedAt)
         {
-            _metadata = request.Metadata;
-            _companionApp = request.CompanionApp;
-            _actions = new UpdateActions();
-            ValidateRequest();
-        }
-
-        internal override void ValidateRequest()
-        {
-            if (string.IsNullOrWhiteSpace(_metadata.ProjectName))
-            {
-                throw new ArgumentException("ProjectName is required.");
-            }
-
-            if (Operation == UpdaterOperation.Rollback)
-            {
-                return;
-            }
-
-            if (string.IsNullOrWhiteSpace(_metadata.PackageId))
-            {
-                throw new ArgumentException("PackageId is required for Start/Commit.");
-            }
-
-            if (string.IsNullOrWhiteSpace(_metadata.NugetUrl))
-            {
-                throw new ArgumentException("NugetUrl is required for Start/Commit.");
-            }
-
-            if (string.IsNullOrWhiteSpace(_metadata.CurrentVersion))
-            {
-                throw new ArgumentException("CurrentVersion is required for Start/Commit.");
-            }
-
-            if (string.IsNullOrWhiteSpace(_metadata.NewVersion))
-            {
-                throw new ArgumentException("NewVersion is required for Start/Commit.");
-            }
-
-            if (_companionApp == null)
-            {
-                throw new ArgumentException("CompanionApp is required for Start/Commit.");
-            }
+            CallingApp = callingApp;
+            ProjectName = projectName;
+            Action = action;
+            Operation = operation;
+            StartedAt = startedAt;
+            Tracker = new TrackingService(callback, PathUtils.BuildFallbackLogPath(callingApp.PhysicalPath, startedAt), callingApp.Context);
+            EncryptationKey = EncryptUtils.GenerateEncryptationKey(callback);
         }
 
         /// <summary>
-        /// Gets companion application instance data containg key information to make adjustments between switch ops.
+        /// Gets the settings of the current run.
         /// </summary>
-        public override AppInstanceData CompanionApp => _companionApp;
+        public static Settings Cnf { get; private set; } = null!;
 
         /// <summary>
-        /// Gets the NuGet package identifier for the Obrivia.App dll, which determines the namespace of the requested version.
+        /// Sets the settings of the current run.
         /// </summary>
-        public string PackageNamespace => _metadata.PackageId;
+        public static void Initialize(Settings settings) => Cnf = settings;
 
         /// <summary>
-        /// Gets the current version of the Obrivia.App solution.
+        /// Gets the settings of the current run as the given settings type.
         /// </summary>
-        public override string CurrentVersion => _metadata.CurrentVersion;
+        public static T Get<T>() where T : Settings => (T)Cnf;
 
         /// <summary>
-        /// Gets the NuGet package URL for the Obrivia.App.
+        /// Gets the application instance that invoked the updater.
         /// </summary>
-        public string NugetUrl => _metadata.NugetUrl;
+        public AppInstanceData CallingApp { get; }
 
         /// <summary>
-        /// Gets and Sets the new version of the Obrivia.App solution.
+        /// Gets the name of the project.
         /// </summary>
-        public string NewVersion
+        public string ProjectName { get; }
+
+        /// <summary>
+        /// Gets the requested action.
+        /// </summary>
+        public UpdaterAction Action { get; }
+
+        /// <summary>
+        /// Gets the requested operation.
+        /// </summary>
+        public UpdaterOperation Operation { get; }
+
+        /// <summary>
+        /// Gets the timestamp when the process started; it names the files shared by the operations of one action.
+        /// </summary>
+        public DateTime StartedAt { get; }
+
+        /// <summary>
+        /// Gets the tracking service that logs and notifies the admin application.
+        /// </summary>
+        public TrackingService Tracker { get; }
+
+        /// <summary>
+        /// Gets the key that encrypts the files shared by the operations of one action.
+        /// </summary>
+        public byte[] EncryptationKey { get; }
+
+        /// <summary>
+        /// Gets or sets whether cancellation requests are ignored, as during a rollback or a deletion.
+        /// </summary>
+        public bool IgnoreCancellationToken { get; set; }
+
+        /// <summary>
+        /// Gets the token that signals the cancellation of the operation.
+        /// </summary>
+        public CancellationToken CancellationToken => _cancellationSource.Token;
+
+        /// <summary>
+        /// Gets the number of retries of an IO operation.
+        /// </summary>
+        public int IOOperationAttempts { get; } = 3;
+
+        /// <summary>
+        /// Gets the delay between the retries of an IO operation, in milliseconds.
+        /// </summary>
+        public int IOOperationDelay { get; } = 1000;
+
+        /// <summary>
+        /// Throws an <see cref="OperationCanceledException"/> if the operation was cancelled and cancellations are not ignored.
+        /// </summary>
+        public void ThrowIfCancellationRequested()
         {
-            get => _metadata.NewVersion;
-            set
+            if (!IgnoreCancellationToken)
             {
-                _metadata.NewVersion = value;
-                Rollback.SetAllNewVersion(value);
-            }
-        }
-
-        /// <summary>
-        /// Gets rollback information for the operation, containing databases, packages, and application details.
-        /// </summary>
-        public override RollbackInfo Rollback
-        {
-            get
-            {
-                if (_rollback != null) return _rollback;
-
-                if (Operation == UpdaterOperation.Rollback || Operation == UpdaterOperation.Commit)
-                {
-                    Tracker.Log("Obtaining rollback instance...", LogLevel.Warning, "UpdateSettings.Rollback");
-                    _rollback = RollbackInfoSerializer.LoadFromFile(EncryptationKey, StartedAt);
-                    return _rollback;
-                }
-                else
-                {
-                    Tracker.Log("Creating new rollback info for update process...", LogLevel.Warning, "UpdateSettings.Rollback");
-                    _rollback = new RollbackInfo(CallingApp.PhysicalPath, CurrentVersion, CallingApp.Context, Action)
-                    {
-                        Application = new ApplicationRollbackInfo(ProjectName, CallingApp.Context, CallingApp.PhysicalPath, CallingApp.IIS.PoolName, CurrentVersion),
-                        AppSettings = [
-                            new(CallingApp.PhysicalPath)
-                        ]
-                    };
-                    return _rollback;
-                }
+                CancellationToken.ThrowIfCancellationRequested();
             }
         }
 
         /// <summary>
-        /// Gets a value indicating whether prerelease versions are allowed for this update.
+        /// Requests the cancellation of the operation.
         /// </summary>
-        public bool PreReleaseVersions => _metadata.PreReleaseVersions;
+        public void CancelOperation() => _cancellationSource.Cancel();
 
         /// <summary>
-        /// Gets the settings instance for the <see cref="UpdateSettings"/> .
+        /// Validates the request of the action.
         /// </summary>
-        public static UpdateSettings Cnf => Settings.Get<UpdateSettings>();
+        internal abstract void ValidateRequest();
 
         /// <summary>
-        /// Gets the base actions instance for <see cref="UpdateActions"/> .
+        /// Gets the actions that carry out the requested action.
         /// </summary>
-        public override BaseActions Actions => _actions;
+        public abstract BaseActions Actions { get; }
 
+        /// <summary>
+        /// Gets the companion application instance.
+        /// </summary>
+        public abstract AppInstanceData CompanionApp { get; }
+
+        /// <summary>
+        /// Gets the current version of the application.
+        /// </summary>
+        public abstract string CurrentVersion { get; }
+
+        /// <summary>
+        /// Gets the rollback information of the action.
+        /// </summary>
+        public abstract RollbackInfo Rollback { get; }
     }
 }
