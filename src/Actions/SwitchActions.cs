@@ -91,12 +91,9 @@ namespace OBRIVIA.Updater.Actions
                 SwitchSettings.Cnf.StartedAt
             );
             }
-            catch (Exception e) when (e is OperationCanceledException)
+            catch (OperationCanceledException)
             {
-                if (e is OperationCanceledException)
-                {
-                    TrackingUtils.Log("The update was cancelled by another process or user.", LogLevel.Warning, null, nameof(StartOperation));
-                }
+                TrackingUtils.Log("The update was cancelled by another process or user.", LogLevel.Warning, null, nameof(StartOperation));
             }
         }
 
@@ -131,12 +128,9 @@ namespace OBRIVIA.Updater.Actions
                 TrackingUtils.Log($"Version switch completed successfully for '{Settings.Cnf.CallingApp.Context}'.", LogLevel.Information, null, nameof(CommitOperation));
 
             }
-            catch (Exception e) when (e is OperationCanceledException)
+            catch (OperationCanceledException)
             {
-                if (e is OperationCanceledException)
-                {
-                    TrackingUtils.Log("The swith version action was cancelled by another process or user.", LogLevel.Warning, null, nameof(CommitOperation));
-                }
+                TrackingUtils.Log("The swith version action was cancelled by another process or user.", LogLevel.Warning, null, nameof(CommitOperation));
             }
 
         }

@@ -48,17 +48,14 @@ namespace OBRIVIA.Updater.Actions
                 UpdateSettings.Cnf.Rollback.SetAllNewVersion(UpdateSettings.Cnf.NewVersion);
                 RollbackInfoSerializer.SaveToFile(UpdateSettings.Cnf.Rollback, Settings.Cnf.EncryptationKey, Settings.Cnf.StartedAt);
 
-                var warmUp = Task.Run(() => Settings.Cnf.Tracker.WarmUpApplicationAsync(deployedUrls.First(), Settings.Cnf.CallingApp.Context));
+                _ = Task.Run(() => Settings.Cnf.Tracker.WarmUpApplicationAsync(deployedUrls.First(), Settings.Cnf.CallingApp.Context));
                 await Task.Run(() => Settings.Cnf.Tracker.SendCompletedAsync(deployedUrls.First(), Settings.Cnf.ProjectName, Settings.Cnf.CallingApp.Context,
                     Settings.Cnf.Action, Settings.Cnf.Operation, UpdateSettings.Cnf.NewVersion, Settings.Cnf.StartedAt));
                 TrackingUtils.Log($"New version preparation completed successfully for '{Settings.Cnf.CallingApp.Context}'.", LogLevel.Information, null);
             }
-            catch (Exception ex) when (ex is OperationCanceledException)
+            catch (OperationCanceledException)
             {
-                if (ex is OperationCanceledException)
-                {
-                    TrackingUtils.Log($"The update was cancelled by another process or user.", LogLevel.Warning, null);
-                }
+                TrackingUtils.Log($"The update was cancelled by another process or user.", LogLevel.Warning, null);
             }
         }
 
@@ -83,12 +80,9 @@ namespace OBRIVIA.Updater.Actions
                     Settings.Cnf.Action, Settings.Cnf.Operation, UpdateSettings.Cnf.NewVersion, Settings.Cnf.StartedAt));
                 TrackingUtils.Log($"Version switch completed successfully for '{Settings.Cnf.CallingApp.Context}'.", LogLevel.Information, null);
             }
-            catch (Exception ex) when (ex is OperationCanceledException)
+            catch (OperationCanceledException)
             {
-                if (ex is OperationCanceledException)
-                {
-                    TrackingUtils.Log($"The swith version action was cancelled by another process or user.", LogLevel.Warning, null);
-                }
+                TrackingUtils.Log($"The swith version action was cancelled by another process or user.", LogLevel.Warning, null);
             }
         }
 
