@@ -285,10 +285,7 @@ namespace OBRIVIA.Updater.Utils
 
         public static string BuildCachePath(string packageNamespace, AvailableNuGetPackages packageType)
         {
-            var packageId = packageNamespace + "." + packageType.Name();
-            var cacheRoot = Path.GetFullPath(Path.Combine("C:" + Path.DirectorySeparatorChar, "ObriviaPackages"));
-            var packageBase = Path.Combine(cacheRoot, packageId);
-            return Path.Combine(packageBase, "cache");
+            return Path.Combine(BuildPackageBasePath(packageNamespace, packageType), "cache");
         }
 
         public static string BuildUpdaterFolderPath(string physicalPath)
