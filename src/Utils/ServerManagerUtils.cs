@@ -61,13 +61,14 @@ namespace OBRIVIA.Updater.Utils
 
                         TrackingUtils.Log($"Successfully added application '{virtualPath}' to site '{site.Name}'.", LogLevel.Information);
 
-                        return BuildAppUrls(site, virtualPath, protocol);
+                        break;
                     }
                     catch (Exception ex) when (i < Settings.Cnf.IOOperationAttempts)
                     {
                         TrackingUtils.Log($"[Retry {i + 1}/{Settings.Cnf.IOOperationAttempts}] Failed to create '{virtualPath}' in site '{site.Name}': {ex.Message}", LogLevel.Warning);
                         Thread.Sleep(Settings.Cnf.IOOperationDelay);
 
+                        serverManager.Dispose();
                         serverManager = new ServerManager();
                         site = serverManager.Sites.First(s => s.Id == Settings.Cnf!.CallingApp!.IIS!.InstanceId);
                     }
@@ -77,6 +78,8 @@ namespace OBRIVIA.Updater.Utils
                         throw;
                     }
                 }
+
+                return BuildAppUrls(site, virtualPath, protocol);
             }
             catch (OperationCanceledException) // Just propagate cancel exceptions
             {
@@ -141,6 +144,7 @@ namespace OBRIVIA.Updater.Utils
                         TrackingUtils.Log($"[Retry {i + 1}/{Settings.Cnf.IOOperationAttempts}] Failed to remove '{virtualPath}' from site '{site.Name}': {ex.Message}", LogLevel.Warning);
                         Thread.Sleep(Settings.Cnf.IOOperationDelay);
 
+                        serverManager.Dispose();
                         serverManager = new ServerManager();
                         site = serverManager.Sites.First(s => s.Id == siteId);
                     }
@@ -215,6 +219,7 @@ namespace OBRIVIA.Updater.Utils
                         TrackingUtils.Log($"[Retry {i + 1}/{Settings.Cnf.IOOperationAttempts}] Failed to create application pool '{poolName}': {ex.Message}", LogLevel.Warning);
                         Thread.Sleep(Settings.Cnf.IOOperationDelay);
 
+                        serverManager.Dispose();
                         serverManager = new ServerManager();
                     }
                     catch (Exception ex)
@@ -279,6 +284,7 @@ namespace OBRIVIA.Updater.Utils
                         TrackingUtils.Log($"[Retry {i + 1}/{Settings.Cnf.IOOperationAttempts}]: {ex.Message}", LogLevel.Warning);
                         Thread.Sleep(Settings.Cnf.IOOperationDelay);
 
+                        serverManager.Dispose();
                         serverManager = new ServerManager();
                     }
                     catch (Exception ex)
@@ -348,6 +354,7 @@ namespace OBRIVIA.Updater.Utils
                         TrackingUtils.Log($"[Retry {i + 1}/{Settings.Cnf.IOOperationAttempts}] Failed to start application pool '{poolName}': {ex.Message}", LogLevel.Warning);
                         Thread.Sleep(Settings.Cnf.IOOperationDelay);
 
+                        serverManager.Dispose();
                         serverManager = new ServerManager();
                         appPool = serverManager.ApplicationPools[poolName];
                     }
@@ -418,6 +425,7 @@ namespace OBRIVIA.Updater.Utils
                         TrackingUtils.Log($"[Retry {i + 1}/{Settings.Cnf.IOOperationAttempts}] Failed to stop application pool '{poolName}': {ex.Message}", LogLevel.Warning);
                         Thread.Sleep(Settings.Cnf.IOOperationDelay);
 
+                        serverManager.Dispose();
                         serverManager = new ServerManager();
                         appPool = serverManager.ApplicationPools[poolName];
                     }

@@ -52,6 +52,20 @@ public class ErrorPathTests
     }
 
     [Fact]
+    public void UpdateOnASiteWithNoBindingForTheAppsProtocol_EndsWithThatErrorWithoutAddingTheAppAgain()
+    {
+        using var env = new UpdaterEnvironment();
+        env.AddPackage("1.1.0");
+        File.WriteAllText(env.IisState, File.ReadAllText(env.IisState).Replace("\"Protocol\":\"http\"", "\"Protocol\":\"https\""));
+
+        string output = env.Run("UpdateVersion", "Start", env.UpdateRequest("1.0.0", "1.1.0"));
+
+        Assert.Contains("[ERROR] Unexpected error: Error creating application with VirtualPath '/Demo.Frontend.1.1.0': No bindings found for protocol 'http'", output);
+        Assert.DoesNotContain("Failed to create '/Demo.Frontend.1.1.0'", output);
+        Assert.Equal(1, env.ExitCode);
+    }
+
+    [Fact]
     public void UpdateToTheCurrentVersion_StopsWithItsWarningAndDeploysNothing()
     {
         using var env = new UpdaterEnvironment();
