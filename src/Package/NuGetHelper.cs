@@ -154,7 +154,7 @@ namespace OBRIVIA.Updater.Package
                     TrackingUtils.Log($"the requested version '{currentVersion}' has an invalid structure.", LogLevel.Warning);
                     return false;
                 }
-                else if (parsedCurrentVersion.OriginalVersion == requestedVersion.OriginalVersion)
+                else if (parsedCurrentVersion == requestedVersion)
                 {
                     return true;
                 }
@@ -407,7 +407,7 @@ namespace OBRIVIA.Updater.Package
                     return latestVersion!;
                 }
 
-                NuGetVersion? requestedVersion = versions.Where(v => v.OriginalVersion == specificVersion.OriginalVersion).FirstOrDefault();
+                NuGetVersion? requestedVersion = versions.Where(v => v == specificVersion).FirstOrDefault();
 
                 if (requestedVersion is null)
                 {
@@ -471,7 +471,7 @@ namespace OBRIVIA.Updater.Package
                                                     NuGetFramework.ParseFolder("net9.0"),
                                                     new SourceCacheContext { NoCache = true },
                                                     _nugetLogger,
-                                                    CancellationToken.None);
+                                                    Settings.Cnf.CancellationToken);
 
             return dependencyInfo.Dependencies;
         }

@@ -76,7 +76,7 @@ namespace OBRIVIA.Updater.Utils
                 throw new FileNotFoundException($"The file {filePath} doesn't exists.", Path.GetFileName(filePath));
             }
 
-            var jsonDoc = JsonDocument.Parse(File.ReadAllText(filePath));
+            using var jsonDoc = JsonDocument.Parse(File.ReadAllText(filePath));
             var keys = property.Split(':');
             var currentElement = jsonDoc.RootElement;
             foreach (var key in keys)
@@ -127,8 +127,8 @@ namespace OBRIVIA.Updater.Utils
         public static IConfiguration GetConfiguration(string filePath)
         {
             var configurationBuilder = new ConfigurationBuilder()
-                .SetBasePath(Path.GetDirectoryName(filePath))
-                .AddJsonFile(filePath, optional: false, reloadOnChange: false);
+                .SetBasePath(Path.GetDirectoryName(Path.GetFullPath(filePath)))
+                .AddJsonFile(Path.GetFileName(filePath), optional: false, reloadOnChange: false);
 
             return configurationBuilder.Build();
         }

@@ -7,13 +7,16 @@ public class FrontendJobsTests
 {
     private const string MainApp = "/Demo.Frontend -> {0} (Demo.Frontend)";
 
-    [Fact]
-    public void UpdateStart_StagesTheNewVersionBesideTheApp()
+    [Theory]
+    [InlineData("1.1.0", false)]
+    [InlineData("1.1", false)]
+    [InlineData("1.1.0", true)]
+    public void UpdateStart_StagesTheNewVersionBesideTheApp(string requestedVersion, bool relativePaths)
     {
-        using var env = new UpdaterEnvironment();
+        using var env = new UpdaterEnvironment { RelativePaths = relativePaths };
         env.AddPackage("1.1.0");
 
-        env.Run("UpdateVersion", "Start", env.UpdateRequest("1.0.0", "1.1.0"));
+        env.Run("UpdateVersion", "Start", env.UpdateRequest("1.0.0", requestedVersion));
 
         Assert.Equal("1.1.0", File.ReadAllText(Path.Combine(env.Version("1.1.0"), "index.html")));
         Assert.Contains("http://localhost/Demo.Backend.1.1.0", File.ReadAllText(Path.Combine(env.Version("1.1.0"), "conf", "appsettings.json")));

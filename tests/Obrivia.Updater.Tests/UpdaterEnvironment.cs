@@ -79,6 +79,8 @@ public sealed class UpdaterEnvironment : IDisposable
     public int ExitCode { get; private set; }
     public string Context { get; }
     public bool IsBackend => Context == "Backend";
+    /// <summary>Whether the requests give the apps' paths relative to the folder the updater runs in.</summary>
+    public bool RelativePaths { get; init; }
     public string App => Path.Combine(Root, "site", Context);
     public string IisState => Path.Combine(Root, "iis.json");
     public string Feed => Path.Combine(Root, "feed");
@@ -192,7 +194,7 @@ public sealed class UpdaterEnvironment : IDisposable
     private object CompanionApp => IsBackend ? AppData("Frontend", 0) : AppData("Backend", 1);
 
     private object AppData(string name, int context) =>
-        new { Protocol = "http", PhysicalPath = Path.Combine(Root, "site", name), Context = context, Hosting = 0, IIS = new { InstanceId = 1, PoolName = "Demo." + name, VirtualPath = "/Demo." + name } };
+        new { Protocol = "http", PhysicalPath = Path.Combine(RelativePaths ? ".." : Root, "site", name), Context = context, Hosting = 0, IIS = new { InstanceId = 1, PoolName = "Demo." + name, VirtualPath = "/Demo." + name } };
 
     private const string ContentMap = "{ \"Install\": [ { \"Source\": \"content\", \"Target\": \"\" } ] }";
 
