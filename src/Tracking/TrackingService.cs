@@ -112,7 +112,7 @@ namespace OBRIVIA.Updater.Tracking
                     .Replace("{Message}", ex.Message)
                     .Replace("{MethodName}", callerMethod)
                     .Replace("{Step}", step)
-                    .Replace("{RunTime}", DateTime.Now.ToString("MMMM dd, yyyy"))
+                    .Replace("{RunTime:MMMM dd, yyyy}", DateTime.Now.ToString("MMMM dd, yyyy"))
                     .Replace("{InnerException}", ex.InnerException?.ToString() ?? "N/A")
                     .Replace("{Parameters}", parameters)
                     .Replace("{ConfParameters}", updateSettings)

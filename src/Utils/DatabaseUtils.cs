@@ -206,7 +206,7 @@ namespace OBRIVIA.Updater.Utils
                 }
 
                 string databaseName = (model.ShouldCreateBackup || model.IsConf) ? PathUtils.BuildDatabaseName(model.DatabaseName, version) : model.DatabaseName;
-                DacPackage dacPackage = DacPackage.Load(dacpacPath, DacSchemaModelStorageType.Memory);
+                using DacPackage dacPackage = DacPackage.Load(dacpacPath, DacSchemaModelStorageType.Memory);
                 dacDeployOperation = new DacServices(confConnectionString);
                 string dataDbFilePremise = PathUtils.BuildDataFilePath(model.ServerInstance.DefaultFile, projectName, Settings.Cnf.StartedAt);
                 string logDbFilePremise = PathUtils.BuildLogFilePath(model.ServerInstance.DefaultFile, projectName, Settings.Cnf.StartedAt);
@@ -451,9 +451,10 @@ namespace OBRIVIA.Updater.Utils
 
                 try
                 {
-                    using SqlConnection sqlCn = new SqlConnection(connString);
+                    using SqlConnection? ownCn = transaction == null ? new SqlConnection(connString) : null;
+                    SqlConnection sqlCn = ownCn ?? transaction!.Connection;
 
-                    sqlCn.Open();
+                    ownCn?.Open();
 
                     using SqlCommand cmd = new SqlCommand(sql, sqlCn, transaction!);
 

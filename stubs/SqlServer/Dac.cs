@@ -12,7 +12,7 @@ namespace Microsoft.SqlServer.Dac
 
     public enum DacOperationStatus { Running, Completed, Faulted }
 
-    public sealed class DacPackage
+    public sealed class DacPackage : IDisposable
     {
         private DacPackage(string name, string preDeploy, string postDeploy) => (Name, PreDeploy, PostDeploy) = (name, preDeploy, postDeploy);
 
@@ -21,6 +21,8 @@ namespace Microsoft.SqlServer.Dac
         internal string PreDeploy { get; }
 
         internal string PostDeploy { get; }
+
+        public void Dispose() { }
 
         public static DacPackage Load(string fileName, DacSchemaModelStorageType modelStorageType)
         {

@@ -74,7 +74,12 @@ namespace Microsoft.Data.SqlClient
         public void Dispose() => Sqlite?.Dispose();
     }
 
-    public sealed class SqlTransaction;
+    public sealed class SqlTransaction
+    {
+        internal SqlTransaction(SqlConnection connection) => Connection = connection;
+
+        public SqlConnection Connection { get; }
+    }
 
     public sealed class SqlCommand(string cmdText, SqlConnection connection) : IDisposable
     {

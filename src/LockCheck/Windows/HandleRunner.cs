@@ -43,7 +43,7 @@ namespace OBRIVIA.Updater.LockCheck.Windows
 
       foreach (string line in lines.Skip(1))
       {
-        var info = ProcessInfoWindows.Create(line, true);
+        var info = ProcessInfoWindows.Create(line, withInstance);
         if (info != null && (includeW3wp || !info.Name.Equals("w3wp.exe", StringComparison.OrdinalIgnoreCase)))
           result.Add(info);
       }
